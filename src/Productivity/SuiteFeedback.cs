@@ -152,7 +152,9 @@ namespace Productivity
 
         internal static HttpWebRequest CreateRequest()
         {
-            HttpWebRequest request = (HttpWebRequest)WebRequest.Create("https://feedback.example/api/feedback");
+            // SUITE_FEEDBACK_URL, when set, replaces the service's address.
+            HttpWebRequest request = (HttpWebRequest)WebRequest.Create(
+                Environment.GetEnvironmentVariable("SUITE_FEEDBACK_URL") ?? "https://feedback.example/api/feedback");
             request.Method = "POST";
             request.ContentType = "application/json; charset=utf-8";
             request.Accept = "application/json";
