@@ -12,12 +12,9 @@ using System.Globalization;
 using System.IO;
 using System.Linq;
 using System.Text;
-using System.Drawing.Drawing2D;
 using System.Drawing.Imaging;
-using System.Drawing.Printing;
 using System.Security.Cryptography;
 using System.Web.Script.Serialization;
-using System.Windows.Forms;
 
 internal sealed class ScanPage{public string FileId;public int Turns;public double Dpi;public ScanPage Copy(){return(ScanPage)MemberwiseClone();}}
 

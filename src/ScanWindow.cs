@@ -9,13 +9,9 @@
  */
 using System;
 using System.Drawing;
-using System.Drawing.Drawing2D;
 using System.Drawing.Imaging;
 using System.IO;
 using System.Linq;
-using System.Security.AccessControl;
-using System.Security.Principal;
-using System.Web.Script.Serialization;
 using System.Windows.Forms;
 
 // One editing surface serves live scans and sessions reopened after a crash.
