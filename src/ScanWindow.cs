@@ -93,7 +93,7 @@ sealed class ScanWindow:Form{
  /// </summary>
  void ButtonFor(string label,Action action,bool primary){ToolStripButton b=new ToolStripButton(label,null,(s,e)=>Safe(action)){Padding=new Padding(8,6,8,6),Margin=new Padding(2),ForeColor=primary?Color.White:ink,BackColor=primary?Color.FromArgb(16,94,98):Color.White};tools.Items.Add(b);}
  // A former Recent entry is allowed to be gone without poisoning the menu.
- void Recent(){recent.DropDownItems.Clear();foreach(string a in files.Recent()){string entry=a;ToolStripMenuItem i=new ToolStripMenuItem(Path.GetFileName(entry).Replace("&","&&"),null,delegate(object s,EventArgs e){Safe(()=>Review(entry));});i.ToolTipText=entry;recent.DropDownItems.Add(i);}if(recent.DropDownItems.Count==0)recent.DropDownItems.Add("No recent exports").Enabled=false;recent.DropDownItems.Add(new ToolStripSeparator());MenuItemFor(recent,"Clear Menu",Keys.None,files.Clear);}
+ void Recent(){recent.DropDownItems.Clear();foreach(string entry in files.Recent()){ToolStripMenuItem i=new ToolStripMenuItem(Path.GetFileName(entry).Replace("&","&&"),null,delegate(object s,EventArgs e){Safe(()=>Review(entry));});i.ToolTipText=entry;recent.DropDownItems.Add(i);}if(recent.DropDownItems.Count==0)recent.DropDownItems.Add("No recent exports").Enabled=false;recent.DropDownItems.Add(new ToolStripSeparator());MenuItemFor(recent,"Clear Menu",Keys.None,files.Clear);}
  /// <summary>
  /// A missing file throws before anything is opened, so its Recent entry remains. A PDF must start
  /// with the five ASCII bytes "%PDF-" before the shell opens it. A picture is copied into a new

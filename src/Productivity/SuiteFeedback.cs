@@ -28,7 +28,7 @@ namespace Productivity
         /// Report's public fields are serialized by name, so those field names are the JSON keys in
         /// every saved file.
         /// </summary>
-        internal readonly JavaScriptSerializer Json = new JavaScriptSerializer { MaxJsonLength = 2147483647 };
+        internal readonly JavaScriptSerializer Json = new JavaScriptSerializer { MaxJsonLength = int.MaxValue };
 
         internal SuiteFeedback(string root, string product)
         {
@@ -171,8 +171,7 @@ namespace Productivity
         internal bool Received(HttpStatusCode status, string body)
         {
             if (status != HttpStatusCode.OK && status != HttpStatusCode.Created) return false;
-            object value = new JavaScriptSerializer().DeserializeObject(body);
-            Dictionary<string, object> result = value as Dictionary<string, object>;
+            Dictionary<string, object> result = new JavaScriptSerializer().DeserializeObject(body) as Dictionary<string, object>;
             object ok, id;
             // true.Equals(ok) holds only for a JSON boolean true, not for the string "true" or the
             // number 1. The echoed id must be a string equal to this Id.
