@@ -19,12 +19,12 @@ using System.Web.Script.Serialization;
 internal sealed class ScanPage{public string FileId;public int Turns;public double Dpi;public ScanPage Copy(){return(ScanPage)MemberwiseClone();}}
 
 internal sealed class ScanBook{
- readonly LocalFiles files;readonly string list;readonly Stack<List<ScanPage>> undo=new Stack<List<ScanPage>>();readonly JavaScriptSerializer json=new JavaScriptSerializer();
+ readonly LocalFiles files;readonly string pagesFile;readonly Stack<List<ScanPage>> undo=new Stack<List<ScanPage>>();readonly JavaScriptSerializer json=new JavaScriptSerializer();
  public List<ScanPage> Pages{get;private set;}
- public ScanBook(LocalFiles store){files=store;list=Path.Combine(files.Root,"pages.json");Pages=File.Exists(list)?json.Deserialize<List<ScanPage>>(File.ReadAllText(list)):new List<ScanPage>();}
+ public ScanBook(LocalFiles store){files=store;pagesFile=Path.Combine(files.Root,"pages.json");Pages=File.Exists(pagesFile)?json.Deserialize<List<ScanPage>>(File.ReadAllText(pagesFile)):new List<ScanPage>();}
  string Stored(ScanPage page){return Path.Combine(files.Root,page.FileId);}
  void Commit(List<ScanPage> next){undo.Push(Pages);Pages=next;Keep();}
- void Keep(){byte[] data=Encoding.UTF8.GetBytes(json.Serialize(Pages));LocalFiles.Save(list,s=>s.Write(data,0,data.Length));}
+ void Keep(){byte[] data=Encoding.UTF8.GetBytes(json.Serialize(Pages));LocalFiles.Save(pagesFile,s=>s.Write(data,0,data.Length));}
  // The bytes are read first, so a scanner file can be deleted at once; Image.FromStream refuses what GDI+ cannot read.
  public void Add(string path){byte[] data=File.ReadAllBytes(path);ScanPage page=new ScanPage();using(MemoryStream m=new MemoryStream(data))using(Image img=Image.FromStream(m))page.Dpi=img.HorizontalResolution>0?img.HorizontalResolution:96;using(SHA256 sha=SHA256.Create())page.FileId=BitConverter.ToString(sha.ComputeHash(data)).Replace("-","").ToLowerInvariant();if(!File.Exists(Stored(page)))LocalFiles.Save(Stored(page),s=>s.Write(data,0,data.Length));Commit(new List<ScanPage>(Pages){page});}
  // Turns count clockwise quarter turns; a move past either end changes nothing and leaves nothing to undo.

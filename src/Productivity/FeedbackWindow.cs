@@ -181,8 +181,8 @@ namespace Productivity
 			// file through File.GetAttributes, and OpenPoppy turns each of these into a message
 			// box.
 			if(new Uri(guide).IsUnc)throw new IOException();
-			FileAttributes kind=File.GetAttributes(guide);
-			if((kind&(FileAttributes.Directory|FileAttributes.ReparsePoint))!=0)throw new IOException();
+			FileAttributes attributes=File.GetAttributes(guide);
+			if((attributes&(FileAttributes.Directory|FileAttributes.ReparsePoint))!=0)throw new IOException();
 			return new ProcessStartInfo(guide){UseShellExecute=true};
 		}
 		internal static void OpenPoppy()
